@@ -326,8 +326,8 @@ namespace CustomAllow
             if (tab == SettingsTab.Allow)  Settings.allowAreaLabel  = areaLabel;
             else                           Settings.forbidAreaLabel = areaLabel;
 
-            // Write settings to disk now — don't wait for window to close
-            Settings.Write();
+            // Write settings to disk now, with the applied filter — don't wait for window to close
+            SyncToSettings(); Settings.Write();
         }
 
         /// <summary>
