@@ -43,23 +43,20 @@ namespace Verse
         public FloatRange AllowedHitPointsPercents
         {
             get => allowedHitPointsPercents;
-            set
-            {
-                if (value.min == allowedHitPointsPercents.min && value.max == allowedHitPointsPercents.max) return;
-                allowedHitPointsPercents = value;
-                Changed();
-            }
+            set => SetRange(ref allowedHitPointsPercents, value);
         }
 
         public QualityRange AllowedQualityLevels
         {
             get => allowedQualities;
-            set
-            {
-                if (value.min == allowedQualities.min && value.max == allowedQualities.max) return;
-                allowedQualities = value;
-                Changed();
-            }
+            set => SetRange(ref allowedQualities, value);
+        }
+
+        private void SetRange<T>(ref T range, T value) where T : struct
+        {
+            if (range.Equals(value)) return;
+            range = value;
+            Changed();
         }
 
         public bool Allows(ThingDef def) => allowedDefs.Contains(def);
