@@ -481,7 +481,7 @@ namespace CustomAllow
             float cx = r.x + sw * 2f + 8f + 4f;
             // GUI.color and Text.Font are global, so both are restored after the grey tiny label.
             GUI.color = Color.grey; Text.Font = GameFont.Tiny;
-            Widgets.Label(new Rect(cx, r.y + 4f, r.width - cx, r.height), "CustomAllow_CurrentPreset".Translate(curLbl));
+            Widgets.Label(new Rect(cx, r.y + 4f, r.xMax - cx, r.height), "CustomAllow_CurrentPreset".Translate(curLbl));
             Text.Font = GameFont.Small; GUI.color = Color.white;
         }
     }
