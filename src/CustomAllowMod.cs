@@ -47,7 +47,7 @@ namespace CustomAllow
         public float allowHitMin   = 0f,   allowHitMax   = 1f;
         public float forbidHitMin  = 0f,   forbidHitMax  = 1f;
         /// <summary>
-        /// Quality bounds kept as ints and cast through byte to QualityCategory when a filter is
+        /// Quality bounds kept as ints and cast to QualityCategory when a filter is
         /// rebuilt from them.
         /// </summary>
         public int   allowQualMin  = 0,    allowQualMax  = 6;
@@ -208,7 +208,7 @@ namespace CustomAllow
                 if (td != null) f.SetAllow(td, true);
             }
             f.AllowedHitPointsPercents = new FloatRange(hitMin, hitMax);
-            f.AllowedQualityLevels     = new QualityRange((QualityCategory)(byte)qualMin, (QualityCategory)(byte)qualMax);
+            f.AllowedQualityLevels     = new QualityRange((QualityCategory)qualMin, (QualityCategory)qualMax);
                 // Restore user-disallowed specials — filter is empty here, all default to allowed,
                 // fixed filter is never modified.
                 var allSpecials = DefDatabase<SpecialThingFilterDef>.AllDefsListForReading;

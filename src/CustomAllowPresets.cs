@@ -104,8 +104,8 @@ namespace CustomAllow
             }
             f.AllowedHitPointsPercents = new FloatRange(p.hitMin, p.hitMax);
             f.AllowedQualityLevels     = new QualityRange(
-                (QualityCategory)(byte)p.qualMin,
-                (QualityCategory)(byte)p.qualMax);
+                (QualityCategory)p.qualMin,
+                (QualityCategory)p.qualMax);
 
             // Apply disallowedSpecialFilters to the configurable special filters.
             var allSpecials = DefDatabase<SpecialThingFilterDef>.AllDefsListForReading;
