@@ -128,10 +128,10 @@ namespace CustomAllow
 
             // Null entries are dropped; if the field is missing or not a list, an empty list comes
             // back and reapplying treats every special filter as allowed.
-            var hashSet     = fieldInfo.GetValue(f) as List<SpecialThingFilterDef>;
-            if (hashSet == null) return new List<string>();
+            var disallowed = fieldInfo.GetValue(f) as List<SpecialThingFilterDef>;
+            if (disallowed == null) return new List<string>();
 
-            return hashSet.Where(sf => sf != null).Select(sf => sf.defName).ToList();
+            return disallowed.Where(sf => sf != null).Select(sf => sf.defName).ToList();
         }
     }
 }
