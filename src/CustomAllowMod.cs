@@ -319,9 +319,8 @@ namespace CustomAllow
             if (p.areaId >= 0)
             {
                 var map    = Find.CurrentMap;
-                var label  = map?.areaManager?.AllAreas
-                    ?.Find(a => a.ID == p.areaId)?.Label;
-                areaLabel  = label; // null if area doesn't exist on current map
+                areaLabel  = map?.areaManager?.AllAreas
+                    ?.Find(a => a.ID == p.areaId)?.Label; // null if area doesn't exist on current map
             }
             if (tab == SettingsTab.Allow)  Settings.allowAreaLabel  = areaLabel;
             else                           Settings.forbidAreaLabel = areaLabel;
