@@ -90,8 +90,8 @@ namespace CustomAllow
 
             float nameY = inRect.height - 38f;
             _newName = Widgets.TextField(new Rect(0, nameY, inRect.width - 88f, 32f), _newName);
-            // An empty or blank name is ignored; names are not checked against existing presets, so two
-            // presets can share a name.
+            // An empty or blank name is ignored; names are not checked against existing presets, so
+            // two presets can share a name.
             if (Widgets.ButtonText(new Rect(inRect.width - 84f, nameY, 84f, 32f), "CustomAllow_SaveNew".Translate()) && !string.IsNullOrWhiteSpace(_newName))
             {
                 CustomAllowMod.SyncToSettings();
